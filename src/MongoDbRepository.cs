@@ -212,12 +212,12 @@ public sealed class MongoDbRepository<TEntity, TId>
 
             ReplaceOneResult replaceResult;
             replaceResult = _session is null
-                ? await _collection.ReplaceOneAsync(filter, entity, options: null, cancellationToken).ConfigureAwait(false)
+                ? await _collection.ReplaceOneAsync(filter, entity, options: (ReplaceOptions?)null, cancellationToken).ConfigureAwait(false)
                 : await _collection.ReplaceOneAsync(
                     _session,
                     filter,
                     entity,
-                    options: null,
+                    options: (ReplaceOptions?)null,
                     cancellationToken).ConfigureAwait(false);
 
             // Same matched-count rule as Update; an unchanged replacement still succeeds.

@@ -1,0 +1,7 @@
+namespace Velreza.Result.Errors;
+
+/// <summary>How serious an error is.</summary>
+public enum ErrorSeverity
+{
+    Error,
+}
