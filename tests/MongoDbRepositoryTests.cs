@@ -1,8 +1,6 @@
 using MongoDB.Driver;
 using MongoStandIn;
 using Velreza.Domain;
-using Velreza.Repository;
-using Velreza.Repository.MongoDb;
 using Velreza.Result.Errors;
 using Xunit;
 
