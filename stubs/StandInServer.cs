@@ -126,9 +126,11 @@ public sealed class StandInServer : IDisposable
             {
                 var nameEnd = Array.IndexOf(body, (byte)0, pos + 4);
                 var documents = new BsonArray();
-                for (var at = nameEnd + 1; at < pos + size; at += BitConverter.ToInt32(body, at))
+                for (var at = nameEnd + 1; at < pos + size;)
                 {
-                    documents.Add(BsonSerializer.Deserialize<BsonDocument>(body[at..(at + BitConverter.ToInt32(body, at))]));
+                    var length = BitConverter.ToInt32(body, at);
+                    documents.Add(BsonSerializer.Deserialize<BsonDocument>(body[at..(at + length)]));
+                    at += length;
                 }
 
                 sequences.Add((Encoding.UTF8.GetString(body, pos + 4, nameEnd - pos - 4), documents));
