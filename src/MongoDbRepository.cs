@@ -154,11 +154,9 @@ public sealed class MongoDbRepository<TEntity, TId>
         {
             var filter = Filter.Eq(x => x.Id, id);
 
-            TEntity? entity;
-
             // ConfigureAwait(false) avoids resuming on a captured context, so sync-over-async
             // callers do not deadlock.
-            entity = _session is null
+            var entity = _session is null
                 ? await _collection.Find(filter).FirstOrDefaultAsync(cancellationToken).ConfigureAwait(false)
                 : await _collection.Find(_session, filter).FirstOrDefaultAsync(cancellationToken).ConfigureAwait(false);
 
@@ -210,8 +208,7 @@ public sealed class MongoDbRepository<TEntity, TId>
         {
             var filter = Filter.Eq(x => x.Id, entity.Id);
 
-            ReplaceOneResult replaceResult;
-            replaceResult = _session is null
+            var replaceResult = _session is null
                 ? await _collection.ReplaceOneAsync(filter, entity, options: (ReplaceOptions?)null, cancellationToken).ConfigureAwait(false)
                 : await _collection.ReplaceOneAsync(
                     _session,
@@ -242,10 +239,9 @@ public sealed class MongoDbRepository<TEntity, TId>
         {
             var filter = Filter.Eq(x => x.Id, entity.Id);
 
-            DeleteResult deleteResult;
             // The session overload needs explicit null options so the token binds to the right
             // parameter.
-            deleteResult = _session is null
+            var deleteResult = _session is null
                 ? await _collection.DeleteOneAsync(filter, cancellationToken).ConfigureAwait(false)
                 : await _collection.DeleteOneAsync(_session, filter, options: null, cancellationToken).ConfigureAwait(false);
 
